@@ -732,7 +732,7 @@ namespace MiriTro {
    }
    DesktopWindow foreground = desktop.Find(desktop.Foreground);
    // The pet stays off the desktop layout while the foreground window has a scene role.
-   if (foreground != null && SceneEngine.Classify(sc, foreground.Facts, topologyOptions) != SceneRole.None) {
+   if (foreground != null && SceneEngine.Classify(sc, foreground.Facts, topologyOptions) != SceneKind.None) {
     placement.Reset();
     pet.ClearTopology();
     return;
@@ -772,7 +772,7 @@ namespace MiriTro {
    DesktopWindow foreground = map.Find(map.Foreground);
    if (foreground == null || foreground.Handle == binding.Target.Handle ||
      foreground.Excluded || SceneEngine.Classify(config.Scene, foreground.Facts,
-      config.Topology) != SceneRole.None) {
+      config.Topology) != SceneKind.None) {
     return false;
    }
    Placement choice = placement.Step(map, pet.TopologyBounds, config.Topology, false);

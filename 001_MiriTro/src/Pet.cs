@@ -270,7 +270,7 @@ namespace MiriTro {
   /// The rest pose is tilt -5 and y +4 while asleep, -1.5 and -2 in the morning, 1.5 and +2 at
   /// noon, 2 and 0 in the evening, and neutral otherwise.
   /// </summary>
-  void ApplyRestPose(){ DayPeriod? period=restPeriod; double angle=sleeping?-5:(period==DayPeriod.Morning?-1.5:period==DayPeriod.Noon?1.5:period==DayPeriod.Evening?2:0); double y=sleeping?4:(period==DayPeriod.Morning?-2:period==DayPeriod.Noon?2:0);
+  void ApplyRestPose(){ DayPeriod? period=restPeriod; double angle=sleeping?-5:(period==DayPeriod.Dawn?-1.5:period==DayPeriod.Noon?1.5:period==DayPeriod.Evening?2:0); double y=sleeping?4:(period==DayPeriod.Dawn?-2:period==DayPeriod.Noon?2:0);
    Animate(restTilt,RotateTransform.AngleProperty,angle,420); Animate(restBob,TranslateTransform.YProperty,y,420);
   }
   /// <summary>

@@ -63,13 +63,14 @@ namespace MiriTro
                 try
                 {
                     var app = new Application();
-                    // With explicit shutdown, closing the pet window does not end Run; the process
-                    // exits only when Shutdown is called.
+                    // With explicit shutdown, closing the pet window does not end Run by itself, so
+                    // the pet's Closed handler below calls Shutdown.
                     app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                     var settings = new Config(Path.Combine(DataDirectory, "settings.txt"));
                     var pet = new Pet(settings, new Startup(Environment.GetFolderPath(Environment.SpecialFolder.Startup),
                         Exe), true);
                     app.MainWindow = pet;
+                    pet.Closed += delegate { app.Shutdown(); };
                     // A DispatcherTimer ticks on the UI thread, so Ping and Pulse can touch the
                     // window directly, and a relaunch is noticed within about 460 ms.
                     var timer = new DispatcherTimer();

@@ -217,7 +217,7 @@ namespace MiriTro
                                 // windows get an empty name.
                                 if (current != foreground && string.IsNullOrWhiteSpace(settings.Exclude)) name = string.Empty;
                                 else if (!names.TryGetValue(pid, out name)) names.Add(pid, name = SceneMonitor.ProcessName(pid));
-                                ForegroundSample facts = SceneMonitor.Describe(current, name, true, true);
+                                ForegroundSample facts = SceneMonitor.Describe(current, name, true, true, raw);
                                 bool excluded = SceneEngine.Matches(settings.Exclude, facts);
                                 // Topmost is taken from extended-style bit 0x8.
                                 windows.Add(new DesktopWindow(current, pid, frame, index, (exStyle & 0x8) != 0, excluded, facts));
