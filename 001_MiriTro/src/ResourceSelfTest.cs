@@ -36,7 +36,7 @@ namespace MiriTro {
         /// first match or null. The logical tree exists before the window is shown or laid out,
         /// which the visual tree would not guarantee.
         /// </summary>
-        private static T Find<T>(DependencyObject root, Func<T, bool> predicate) where T : DependencyObject {
+        internal static T Find<T>(DependencyObject root, Func<T, bool> predicate) where T : DependencyObject {
             if (root is T && predicate((T)root)) return (T)root;
             foreach (object value in LogicalTreeHelper.GetChildren(root)) {
                 DependencyObject item = value as DependencyObject;

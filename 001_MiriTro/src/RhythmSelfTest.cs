@@ -28,26 +28,6 @@ namespace MiriTro
             }
         }
 
-        /// <summary>
-        /// Depth-first search of the logical tree, which exists before the window is shown.
-        /// </summary>
-        private static T Find<T>(DependencyObject root, Func<T, bool> predicate) where T : DependencyObject
-        {
-            if (root is T && predicate((T)root))
-            {
-                return (T)root;
-            }
-            foreach (DependencyObject item in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
-            {
-                T found = Find(item, predicate);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
-        }
-
         internal static void Run(string root, Startup startup)
         {
             Directory.CreateDirectory(root);
@@ -123,11 +103,11 @@ namespace MiriTro
             var pet = new Pet(new Config(path), startup, false);
             var window = new RhythmSettings(pet, new Config(path));
             var surface = (FrameworkElement)window.Content;
-            CheckBox unlock = Find<CheckBox>(surface, box => Equals(box.Content, RhythmText.Get("OnUnlock")));
-            ComboBox template = Find<ComboBox>(surface, box => AutomationProperties.GetName(box) == RhythmText.Get("Template"));
-            TextBox dawn = Find<TextBox>(surface, box => AutomationProperties.GetName(box) == RhythmText.Get("StartDawn"));
-            TextBox cooldown = Find<TextBox>(surface, box => AutomationProperties.GetName(box) == RhythmText.Get("Cooldown"));
-            Button save = Find<Button>(surface, button => Equals(button.Content, RhythmText.Get("Save")));
+            CheckBox unlock = ResourceSelfTest.Find<CheckBox>(surface, box => Equals(box.Content, RhythmText.Get("OnUnlock")));
+            ComboBox template = ResourceSelfTest.Find<ComboBox>(surface, box => AutomationProperties.GetName(box) == RhythmText.Get("Template"));
+            TextBox dawn = ResourceSelfTest.Find<TextBox>(surface, box => AutomationProperties.GetName(box) == RhythmText.Get("StartDawn"));
+            TextBox cooldown = ResourceSelfTest.Find<TextBox>(surface, box => AutomationProperties.GetName(box) == RhythmText.Get("Cooldown"));
+            Button save = ResourceSelfTest.Find<Button>(surface, button => Equals(button.Content, RhythmText.Get("Save")));
             Expect(unlock != null && template != null && dawn != null && cooldown != null && save != null && dawn.Text == "07:00",
                 "rhythm settings show triggers, template times and cooldown");
             template.SelectedIndex = (int)RhythmTemplate.Standard;
