@@ -391,7 +391,7 @@ namespace MiriTro
         /// <summary>
         /// Only the primary screen's working area is used as the map. The home point is recorded
         /// before any attachment so the return-home conditions can compare against it. The finally
-        /// block disposes the loop and closes the first window whichever check throws.
+        /// block disposes the loop and closes every test window whichever check throws.
         /// </summary>
         private static void LiveAttachment(Pet pet, Config config)
         {
@@ -402,6 +402,7 @@ namespace MiriTro
             var window = new Window { Width = 240, Height = 220, Left = 235, Top = 175,
                 ShowActivated = false, ShowInTaskbar = false };
             CompanionLoop control = new CompanionLoop(pet, config);
+            Window backgroundWindow = null, foregroundWindow = null;
             try
             {
                 window.Show();
@@ -452,7 +453,7 @@ namespace MiriTro
                 pet.Home();
 
                 control = new CompanionLoop(pet, config);
-                var backgroundWindow = new Window { Width = 220, Height = 190, Left = 240, Top = 175,
+                backgroundWindow = new Window { Width = 220, Height = 190, Left = 240, Top = 175,
                     ShowActivated = false, ShowInTaskbar = false };
                 backgroundWindow.Show();
                 IntPtr backgroundHandle = new WindowInteropHelper(backgroundWindow).Handle;
@@ -468,7 +469,7 @@ namespace MiriTro
                     "bind prior foreground window");
                 pet.ApplyTopology(placement, true);
 
-                var foregroundWindow = new Window { Width = 130, Height = 110, Left = 510, Top = 190,
+                foregroundWindow = new Window { Width = 130, Height = 110, Left = 510, Top = 190,
                     ShowActivated = false, ShowInTaskbar = false };
                 foregroundWindow.Show();
                 IntPtr foregroundHandle = new WindowInteropHelper(foregroundWindow).Handle;
@@ -505,6 +506,8 @@ namespace MiriTro
             {
                 control.Dispose();
                 window.Close();
+                if (backgroundWindow != null) backgroundWindow.Close();
+                if (foregroundWindow != null) foregroundWindow.Close();
             }
         }
     }

@@ -174,7 +174,7 @@ namespace MiriTro {
    art.MouseLeftButtonDown+=Down; art.MouseMove+=Motion; art.MouseLeftButtonUp+=Up;
    // If capture is lost in the middle of a press, this clears the drag state and clamps the window
    // back on screen.
-   art.LostMouseCapture+=delegate{ if(pressing){ pressing=false; moving=false; art.Cursor=Cursors.Hand; KeepVisible(); Hover(art.IsMouseOver);} };
+   art.LostMouseCapture+=delegate{ if(pressing){ pressing=false; moving=false; art.Cursor=Cursors.Hand; KeepVisible(); Hover(art.IsMouseOver); ApplyResourcePresentation();} };
    art.MouseRightButtonUp+=delegate(object sender,MouseButtonEventArgs e){e.Handled=true;OpenSettings();};
    art.KeyDown+=delegate(object sender,KeyEventArgs e){ if(e.Key==Key.Return || e.Key==Key.Space){PetMe();e.Handled=true;} };
    // Size and home position are set once the window handle exists, before first render, so the DPI
@@ -481,7 +481,7 @@ namespace MiriTro {
    if(!moving){companion.PauseTopology(8);RefreshResourcePresentation();moving=true;art.Cursor=Cursors.SizeAll;ShowWords(null);speechTimer.Stop();petted=rhythmGreeting=resourceSpeech=false;resourceClickGreeting=false;} Left=oldX+v.X; Top=oldY+v.Y; }
   void Up(object sender,MouseButtonEventArgs e){ if(!pressing)return; bool dragged=moving; pressing=false;moving=false;art.ReleaseMouseCapture();art.Cursor=Cursors.Hand;e.Handled=true;
    // A release without a drag counts as a click and pets the character.
-   if(dragged){companion.PauseTopology(8);KeepVisible();Hover(art.IsMouseOver);} else PetMe();
+   if(dragged){companion.PauseTopology(8);KeepVisible();Hover(art.IsMouseOver);ApplyResourcePresentation();} else PetMe();
   }
   /// <summary>
   /// Topology is paused only after load, because calls made before load come from SourceInitialized
@@ -547,6 +547,6 @@ namespace MiriTro {
   /// Only one settings window exists at a time, and a second call just activates it. While it is
   /// open, resource signs and topology moves are blocked.
   /// </summary>
-  internal void OpenSettings(){ if(settings!=null){settings.Activate();return;} companion.PauseTopology(3); settings=new PetSettings(this,config,startup); settings.Owner=this; settings.Closed+=delegate{settings=null;}; settings.Show(); settings.Activate(); }
+  internal void OpenSettings(){ if(settings!=null){settings.Activate();return;} companion.PauseTopology(3); settings=new PetSettings(this,config,startup); settings.Owner=this; settings.Closed+=delegate{settings=null;ApplyResourcePresentation();}; ApplyResourcePresentation(); settings.Show(); settings.Activate(); }
  }
 }

@@ -439,11 +439,13 @@ namespace MiriTro {
                 try {
                     // The helper waits only if the process with that id also has the same start
                     // time; otherwise the id was reused and there is nothing to wait for.
-                    // GetProcessById throws ArgumentException when no such process runs, and that
-                    // counts as already exited.
+                    // GetProcessById throws ArgumentException when no such process runs, and
+                    // StartTime throws InvalidOperationException when it exits in between; both
+                    // count as already exited.
                     using (Process previous = Process.GetProcessById(pid))
                     if (previous.StartTime.ToUniversalTime().Ticks == started && !previous.WaitForExit(15000)) { throw new TimeoutException(); }
                 } catch (ArgumentException) {
+                } catch (InvalidOperationException) {
                 }
                 // Set before applying so any later failure still restarts the installed
                 // executable, which Apply has either fully swapped or rolled back.
