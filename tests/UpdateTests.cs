@@ -65,7 +65,7 @@ namespace MiriTro.Tests
         {
             Assert.Null(UpdateRelease.Configured(work));
             string file = Path.Combine(work, "update-source.txt");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "001_MiriTro", "release", "update-source.txt"), file);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "MiriTro", "release", "update-source.txt"), file);
             Assert.Null(UpdateRelease.Configured(work));
             File.AppendAllText(file, "https://updates.invalid/pet\n");
             Assert.Throws<InvalidDataException>(() => UpdateRelease.Configured(work));
