@@ -588,13 +588,13 @@ namespace MiriTro {
    if (pet.TopologyInputBusy || binding.Maximized || SceneMonitor.IsZoomed(target.Handle)) {
     return;
    }
-   Rect obstacle;
-   Rect size = pet.TopologyBounds;
-   if (size.IsEmpty || !WindowTopology.TryFrame(target.Handle, out obstacle) ||
-     binding.CoversScreen(obstacle)) {
+   Rect frame;
+   Rect art = pet.TopologyBounds;
+   if (art.IsEmpty || !WindowTopology.TryFrame(target.Handle, out frame) ||
+     binding.CoversScreen(frame)) {
     return;
    }
-   Placement following = binding.Follow(obstacle, size.Size,
+   Placement following = binding.Follow(frame, art.Size,
     config.Topology.CrossScreen);
    if (following != null) {
     pet.ApplyTopology(following, true);
@@ -737,11 +737,11 @@ namespace MiriTro {
     pet.ClearTopology();
     return;
    }
-   Rect size = pet.TopologyBounds;
-   if (size.IsEmpty) {
+   Rect art = pet.TopologyBounds;
+   if (art.IsEmpty) {
     return;
    }
-   Placement chosen = placement.Step(desktop, size, topologyOptions, false);
+   Placement chosen = placement.Step(desktop, art, topologyOptions, false);
    // A placement with no target is a free position; after a lost window the pet goes home, and a
    // 12 second grace keeps topology reads urgent.
    if (chosen.Target != null) {

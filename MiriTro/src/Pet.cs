@@ -112,8 +112,8 @@ namespace MiriTro {
   double ActiveScale { get { return Scale(config.Size)*(sceneDisplay==SceneDisplay.Edge?0.64:1); } }
   [DllImport("user32.dll",EntryPoint="GetWindowLongW")] static extern int GetWindowLong(IntPtr hwnd,int index);
   [DllImport("user32.dll",EntryPoint="SetWindowLongW")] static extern int SetWindowLong(IntPtr hwnd,int index,int style);
-  [DllImport("user32.dll")] static extern bool GetCursorPos(out P p);
-  [StructLayout(LayoutKind.Sequential)] struct P { public int X,Y; }
+  [DllImport("user32.dll")] static extern bool GetCursorPos(out NativePoint p);
+  [StructLayout(LayoutKind.Sequential)] struct NativePoint { public int X,Y; }
 
   public Pet(Config config,Startup startup,bool trayEnabled){
    this.config=config; this.startup=startup; this.trayEnabled=trayEnabled;
@@ -250,11 +250,11 @@ namespace MiriTro {
   /// flag and brings back the hover hint if the pointer is still over the art.
   /// </summary>
   internal void FinishSpeech(){ speechTimer.Stop();petted=rhythmGreeting=resourceSpeech=false;
-   bool releasedMacro=resourceClickGreeting;resourceClickGreeting=false;
+   bool releasedClickGreeting=resourceClickGreeting;resourceClickGreeting=false;
    ShowWords(art.IsMouseOver?"喵～点点我，或拖动我。":null);ApplyResourcePresentation();
    // The resource sign was held back only for the click greeting, so the companion is asked to
    // push its current cue again.
-   if(releasedMacro)companion.RefreshResourcePresentation();
+   if(releasedClickGreeting)companion.RefreshResourcePresentation();
   }
   internal void Pulse(){ companion.Pulse(); }
   internal void ConfigureRhythm(){ companion.Configure(false); }
@@ -372,7 +372,7 @@ namespace MiriTro {
   /// Uses the screen cursor position instead of a position relative to the art, because the window
   /// moves under the pointer during a drag. If the call fails, it returns (0,0).
   /// </summary>
-  Point CursorPoint(){ P p; if(!GetCursorPos(out p))return new Point(); return PixelToDip().Transform(new Point(p.X,p.Y)); }
+  Point CursorPoint(){ NativePoint p; if(!GetCursorPos(out p))return new Point(); return PixelToDip().Transform(new Point(p.X,p.Y)); }
   /// <summary>
   /// Falls back to the HwndSource and then to the identity matrix, which treats pixels as DIPs when
   /// no source is available.
@@ -420,11 +420,11 @@ namespace MiriTro {
     ApplyPortraitMask(mask);
    }
    else if(placement.VisibleSlice.HasValue){
-    Rect o=placement.VisibleSlice.Value;
+    Rect slice=placement.VisibleSlice.Value;
     // The pixel slice is mapped into stage units. With a bounds width of 146 and a slice starting
     // 50 px in and 60 px wide, left is 86 and right is 146.
-    double left=ArtX+(o.Left-placement.Position.X)*ArtW/bounds.Width;
-    double right=left+o.Width*ArtW/bounds.Width;
+    double left=ArtX+(slice.Left-placement.Position.X)*ArtW/bounds.Width;
+    double right=left+slice.Width*ArtW/bounds.Width;
     Rect mask=placement.Side<0?new Rect(0,0,right,BaseH):new Rect(left,0,BaseW-left,BaseH);
     ApplyPortraitMask(mask);
    }

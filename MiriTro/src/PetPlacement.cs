@@ -27,9 +27,9 @@ namespace MiriTro {
 		}
 
 		internal Placement Step(TopologySnapshot map, Rect art, TopologyOptions options, bool paused=false) {
-			var x=new Placement(art.Location, TopologyPose.None, 0, null, null);
+			var stay=new Placement(art.Location, TopologyPose.None, 0, null, null);
 			// Every early exit returns the art's current location with pose None and no window.
-			if(paused || map==null || !options.Enabled || map.Screens.Count==0) { Reset(); return x; }
+			if(paused || map==null || !options.Enabled || map.Screens.Count==0) { Reset(); return stay; }
 			// The home screen is the one holding the art's center, else the nearest work area.
 			var home=NearestScreen(map.Screens, art);
 			// With CrossScreen off, every spot and every route must fit inside the home screen's
@@ -41,9 +41,9 @@ namespace MiriTro {
 				var pos=Clamp(art, home.Work, 4); Reset();
 				// The clamped spot can still fail Within, for example when the art is larger than
 				// the work area, and then the art stays where it is.
-				return Within(new Rect(pos,art.Size), allowed) ? new Placement(pos, TopologyPose.None, 0,null,null) : x;
+				return Within(new Rect(pos,art.Size), allowed) ? new Placement(pos, TopologyPose.None, 0,null,null) : stay;
 			}
-			if(!map.HasWindows) { Reset(); return x; }
+			if(!map.HasWindows) { Reset(); return stay; }
 			var foreground=map.Find(map.Foreground);
 			Anchor best=null; Route route=null; var bestScore=double.PositiveInfinity;
 
@@ -61,7 +61,7 @@ namespace MiriTro {
 				}
 				// No usable corner, or an owner on another screen while CrossScreen is off, leaves
 				// the pet where it is.
-				Reset(); return x;
+				Reset(); return stay;
 			}
 			if(tracked!=null){var same=map.Find(tracked.Handle); if(same==null || same.Pid!=tracked.Pid || same.Excluded) tracked=null;}
 			// Sensitivity 1, 2 and 3 allow travel of 1.3, 2.6 and 4.2 art widths, and any other
@@ -109,8 +109,8 @@ namespace MiriTro {
 							if(options.Climb) Consider(map,allowed,art,new Anchor{Point=p,Approach=p,Window=w,Pose=TopologyPose.Sit,Side=side},reach,ref best,ref route,ref bestScore);
 							if(options.Peek) {
 								// This much of the art overlaps the window; the slice is the part left outside it.
-								var v=Math.Min(art.Width*.43,f.Width*.45); var p2=new Point(side<0?f.Left-art.Width+v:f.Right-v,y); var s=new Rect(side<0?p2.X:f.Right,p2.Y,art.Width-v,art.Height);
-								if(y+art.Height<=f.Bottom-3) Consider(map,allowed,art,new Anchor{Point=p2,Approach=p,Window=w,Pose=TopologyPose.Peek,Side=side,Slice=s},reach,ref best,ref route,ref bestScore);
+								var v=Math.Min(art.Width*.43,f.Width*.45); var peekAt=new Point(side<0?f.Left-art.Width+v:f.Right-v,y); var s=new Rect(side<0?peekAt.X:f.Right,peekAt.Y,art.Width-v,art.Height);
+								if(y+art.Height<=f.Bottom-3) Consider(map,allowed,art,new Anchor{Point=peekAt,Approach=p,Window=w,Pose=TopologyPose.Peek,Side=side,Slice=s},reach,ref best,ref route,ref bestScore);
 							}
 						}
 					}
@@ -122,7 +122,7 @@ namespace MiriTro {
 					foreach(var p in new[]{new Point(f.Left-art.Width-5,art.Y),new Point(f.Right+5,art.Y),new Point(art.X,f.Top-art.Height-5),new Point(art.X,f.Bottom+5)})
 						Consider(map,allowed,art,new Anchor{Point=p,Approach=p},reach,ref best,ref route,ref bestScore);break;}
 			}
-			if(best==null){tracked=null;return x;}
+			if(best==null){tracked=null;return stay;}
 			tracked=best.Window;trackedPose=best.Pose;trackedSide=best.Side;return new Placement(best.Point,best.Pose,best.Side,best.Slice,best.Window);
 		}
 
@@ -132,16 +132,16 @@ namespace MiriTro {
 		/// above it must stay clear.
 		/// </summary>
 		void Consider(TopologySnapshot map,IList<DesktopScreen>allowed,Rect art,Anchor anchor,double reach,ref Anchor best,ref Route route,ref double bestScore) {
-			var art2=new Rect(anchor.Point,art.Size);
+			var spot=new Rect(anchor.Point,art.Size);
 			bool target=anchor.Pose==TopologyPose.Corner || anchor.Pose==TopologyPose.MaximizedPeek;
 			var except=target||anchor.Pose==TopologyPose.Peek ? anchor.Window : null;
 			var blockers=VisibleBlockers(map.Windows,anchor.Window);
-			if(!Within(art2,allowed)||!Clear(art2,blockers,except)) return;
+			if(!Within(spot,allowed)||!Clear(spot,blockers,except)) return;
 			if(anchor.Slice!=null) {
 				bool current=SameTarget(anchor) && trackedPose==TopologyPose.Peek && trackedSide==anchor.Side;
 				// A current peek has the same target, pose and side as the tracked one and lies
 				// within max(3, 30% of width) of the art, which is 30 for a 100-wide art.
-				if(current && (anchor.Point-art.Location).Length<=Math.Max(3,art.Width*.3) && Overlaps(art,anchor.Window.Frame) && Clear(Union(art,art2),blockers,except)) {
+				if(current && (anchor.Point-art.Location).Length<=Math.Max(3,art.Width*.3) && Overlaps(art,anchor.Window.Frame) && Clear(Union(art,spot),blockers,except)) {
 					// The existing peek already sits at its window; keep it instead of sliding in again
 					// from the approach point.
 					var without=Score(anchor,0,map.Foreground,art.Width);
@@ -149,7 +149,7 @@ namespace MiriTro {
 					return;
 				}
 				// The slide from the approach point into the peek must stay on screen and clear of other windows.
-				if(!Within(Union(art2,new Rect(anchor.Approach,art.Size)),allowed)||!Clear(Union(art2,new Rect(anchor.Approach,art.Size)),blockers,except)) return;
+				if(!Within(Union(spot,new Rect(anchor.Approach,art.Size)),allowed)||!Clear(Union(spot,new Rect(anchor.Approach,art.Size)),blockers,except)) return;
 			}
 			// Only corner and maximized-peek routes may pass through the anchor window; other
 			// routes must go around it.

@@ -41,12 +41,11 @@ namespace MiriTro {
                 // Alpha of the top-left pixel (index 3) and the top-right pixel (index 559*4+3 =
                 // 2239).
                 Expect(pixels[3] == 0 && pixels[(560 - 1) * 4 + 3] == 0, "portrait retains transparent corners");
-                // Despite the name, this holds the row indices y that contain any pixel with alpha
-                // above 127.
-                int[] columns = Enumerable.Range(0, 690).Where(y => Enumerable.Range(0, 560).Any(x => pixels[(y * 560 + x) * 4 + 3] > 127)).ToArray();
+                // The row indices y that contain any pixel with alpha above 127.
+                int[] rows = Enumerable.Range(0, 690).Where(y => Enumerable.Range(0, 560).Any(x => pixels[(y * 560 + x) * 4 + 3] > 127)).ToArray();
                 // At least 650 of the 690 rows must be drawn, and the last drawn row must fall
                 // between 680 and 687, which leaves 2 to 9 empty rows at the bottom.
-                Expect(columns.Length >= 650 && columns.Last() >= 680 && columns.Last() <= 687, "visible silhouettes match the original art scale and baseline");
+                Expect(rows.Length >= 650 && rows.Last() >= 680 && rows.Last() <= 687, "visible silhouettes match the original art scale and baseline");
                 // A null result from UseAppearance counts as success. Rereading through a new
                 // Config stands in for a restart.
                 Expect(pet.UseAppearance(entry.Id) == null && new Config(settings).Appearance == entry.Id, "built-in selection survives restart");

@@ -156,17 +156,17 @@ namespace MiriTro
             // A seeded Random keeps the greeting choice repeatable between runs.
             var rhythm = new RhythmEngine(new Random(1));
             var clock = DateTimeOffset.Now;
-            RhythmOptions options2 = new RhythmOptions { Enabled = true, Sleep = false };
+            RhythmOptions rhythmOptions = new RhythmOptions { Enabled = true, Sleep = false };
             rhythm.Reconfigure(true);
             // Only the last two flags change between these steps: with the first set nothing is
             // pending; with the second set the pending text must be one of the pipe-separated
             // Recovered texts; after Delivered at the same instant, another step picks nothing.
-            rhythm.Step(options2, clock, now, 0, true, false);
+            rhythm.Step(rhythmOptions, clock, now, 0, true, false);
             Expect(rhythm.Pending == null, "no pending greeting during DND");
-            rhythm.Step(options2, clock, now, 0, false, true);
+            rhythm.Step(rhythmOptions, clock, now, 0, false, true);
             Expect(SceneText.Get("Recovered").Split('|').Contains(rhythm.Pending), "only recovery greeting is selected after DND");
             rhythm.Delivered(clock, now);
-            rhythm.Step(options2, clock, now, 0, false, true);
+            rhythm.Step(rhythmOptions, clock, now, 0, false, true);
             Expect(rhythm.Pending == null, "recovery respects cooldown");
 
             options.Display = SceneDisplay.Edge;
@@ -186,34 +186,34 @@ namespace MiriTro
             // run against a real handle.
             new System.Windows.Interop.WindowInteropHelper(pet).EnsureHandle();
             var viewbox = (System.Windows.Controls.Viewbox)pet.Content;
-            var art = (System.Windows.Controls.Canvas)viewbox.Child;
+            var stage = (System.Windows.Controls.Canvas)viewbox.Child;
             // The speech bubble and the badge are found only by their widths, 218 and 72; Single
             // throws if the canvas holds none or several borders of that width.
-            var bubble = art.Children.OfType<System.Windows.Controls.Border>().Single(border => border.Width == 218);
-            var badge = art.Children.OfType<System.Windows.Controls.Border>().Single(border => border.Width == 72);
+            var bubble = stage.Children.OfType<System.Windows.Controls.Border>().Single(border => border.Width == 218);
+            var badge = stage.Children.OfType<System.Windows.Controls.Border>().Single(border => border.Width == 72);
             // The starting position and width are kept so the hide check can prove the edge shrink
             // was undone.
             double originalX = pet.Left, originalY = pet.Top, originalWidth = pet.Width;
             // Petting comes just before the game scene, which must then leave the bubble invisible
-            // and the art closed to input.
+            // and the stage closed to input.
             pet.PetMe(); pet.SetScene(SceneKind.Game, options, false);
-            Expect(pet.Width < originalWidth && !art.IsHitTestVisible && bubble.Opacity == 0, "edge mode shrinks, cancels visible speech, and locks game input");
+            Expect(pet.Width < originalWidth && !stage.IsHitTestVisible && bubble.Opacity == 0, "edge mode shrinks, cancels visible speech, and locks game input");
             pet.Ping(); pet.PetMe(); Expect(!pet.TryShowRhythmGreeting("test", false) && bubble.Opacity == 0, "ping and click do not bypass scene suppression");
             // Going straight from edge to hide must restore the saved position and width.
             options.Display = SceneDisplay.Hide; pet.SetScene(SceneKind.Fullscreen, options, false);
-            Expect(art.Opacity == 0 && !art.IsHitTestVisible && pet.Width == originalWidth && pet.Left == originalX && pet.Top == originalY, "hidden scene restores pre-edge position and passes input");
+            Expect(stage.Opacity == 0 && !stage.IsHitTestVisible && pet.Width == originalWidth && pet.Left == originalX && pet.Top == originalY, "hidden scene restores pre-edge position and passes input");
             options.Display = SceneDisplay.Dim; pet.SetScene(SceneKind.Fullscreen, options, false);
             // This is an exact double comparison, so the presentation must set the literal value
             // .30.
-            Expect(art.Opacity == .30, "dim presentation");
+            Expect(stage.Opacity == .30, "dim presentation");
             options.Display = SceneDisplay.Quiet; pet.SetScene(SceneKind.Fullscreen, options, false);
-            Expect(art.Opacity == 1 && bubble.Opacity == 0, "quiet presentation");
+            Expect(stage.Opacity == 1 && bubble.Opacity == 0, "quiet presentation");
             pet.SetScene(SceneKind.Meeting, options, false);
             Expect(badge.Visibility == Visibility.Visible && bubble.Opacity == 0, "meeting uses a static badge without bubble");
             pet.SetScene(SceneKind.Focus, options, false);
             Expect(badge.Visibility == Visibility.Collapsed && bubble.Opacity == 0, "focus clears meeting badge");
             pet.SetScene(SceneKind.None, options, false);
-            Expect(art.Opacity == 1 && art.IsHitTestVisible && pet.Width == originalWidth, "normal input and presentation restored");
+            Expect(stage.Opacity == 1 && stage.IsHitTestVisible && pet.Width == originalWidth, "normal input and presentation restored");
 
             var settingsWindow = new SceneSettings(pet, settings);
             // Renders the settings content at 415 by 615 into a PNG under root; both windows are

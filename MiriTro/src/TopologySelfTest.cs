@@ -210,9 +210,9 @@ namespace MiriTro
                 "perch over a title bar");
             // An excluded window covering x 0–399 and listed before peek must be ignored as a
             // target, so the pet still perches on peek.
-            var tiny = Win(2, new Rect(0, 0, 399, 600), 0, true);
+            var higherExcluded = Win(2, new Rect(0, 0, 399, 600), 0, true);
             engine.Reset();
-            Check(Advance(engine, Map(screens, new[] { tiny, peek }, peek), new Rect(440, 49, 70, 90), options).Pose ==
+            Check(Advance(engine, Map(screens, new[] { higherExcluded, peek }, peek), new Rect(440, 49, 70, 90), options).Pose ==
                 TopologyPose.Perch, "higher excluded window does not attract the pet");
             // Same frame as peek, but excluded and with no foreground handle, so nothing may
             // engage.
