@@ -140,8 +140,7 @@ namespace MiriTro
             galleryTitle.Margin = new Thickness(0, 11, 0, 0);
             root.Children.Add(galleryTitle);
             UniformGrid gallery = new UniformGrid { Columns = 3, Margin = new Thickness(-3, 4, -3, 0) };
-            List<AppearanceEntry> defaults = new List<AppearanceEntry>(BuiltInAppearances.Entries());
-            foreach (AppearanceEntry entry in defaults)
+            foreach (AppearanceEntry entry in BuiltInAppearances.Entries())
             {
                 // The click handler below captures this id to find the matching list item later.
                 string id = entry.Id;

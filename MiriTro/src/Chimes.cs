@@ -139,18 +139,17 @@ namespace MiriTro {
       int index = pattern % PatternCount;
       // C# remainders keep the dividend's sign, so -1 % 5 = -1 is shifted to 4.
       if (index < 0) index += PatternCount;
-      // Cloning keeps scaling away from the shared cache; result and wave then refer to the same
-      // copy, which is rewritten in place.
-      byte[] wave = (byte[])sounds[index].Clone(), result = wave;
+      // Cloning keeps scaling away from the shared cache; the copy is rewritten in place.
+      byte[] wave = (byte[])sounds[index].Clone();
       // Volume is clamped to 0–100 and curved: 50 gives 0.5^1.28 ≈ 0.41, 100 gives 1, and 0 or any
       // negative volume zeroes every sample.
       double gain = Math.Pow(Math.Max(0, Math.Min(100, volume)) / 100.0, 1.28);
       for (int offset = 44; offset < wave.Length; offset += sizeof(short)) {
         short value = (short)Math.Round(BitConverter.ToInt16(wave, offset) * gain);
-        result[offset] = (byte)(value & 0xff);
-        result[offset + 1] = (byte)((value >> 8) & 0xff);
+        wave[offset] = (byte)(value & 0xff);
+        wave[offset + 1] = (byte)((value >> 8) & 0xff);
       }
-      return result;
+      return wave;
     }
 
     public void Play(int volume) {

@@ -9,8 +9,12 @@
  * loaded once from an embedded resource and chosen so the same line doesn't repeat twice in a row.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -164,18 +168,16 @@ namespace MiriTro {
  /// list or to the list of the day period whose enum name matches the key.
  /// </summary>
  internal static class ClickGreetingText {
-  private static readonly System.Collections.Generic.List<string> Any =
-   new System.Collections.Generic.List<string>();
-  private static readonly System.Collections.Generic.Dictionary<DayPeriod,
-   System.Collections.Generic.List<string>> Periods =
-   new System.Collections.Generic.Dictionary<DayPeriod, System.Collections.Generic.List<string>>();
+  private static readonly List<string> Any = new List<string>();
+  private static readonly Dictionary<DayPeriod, List<string>> Periods =
+   new Dictionary<DayPeriod, List<string>>();
 
   static ClickGreetingText() {
    // Every period gets a list, even an empty one, so lookups never miss.
    foreach (DayPeriod value in Enum.GetValues(typeof(DayPeriod))) {
-    Periods[value] = new System.Collections.Generic.List<string>();
+    Periods[value] = new List<string>();
    }
-   using (System.IO.StreamReader reader = new System.IO.StreamReader(
+   using (StreamReader reader = new StreamReader(
      typeof(ClickGreetingText).Assembly.GetManifestResourceStream("click.zh-CN.txt"))) {
     string line;
     while ((line = reader.ReadLine()) != null) {
@@ -203,7 +205,7 @@ namespace MiriTro {
    if (Any.Count == 0) {
     // Because this is thrown from a static constructor, every later use of the type fails with
     // TypeInitializationException.
-    throw new System.IO.InvalidDataException("Click greeting resources are empty.");
+    throw new InvalidDataException("Click greeting resources are empty.");
    }
   }
 
@@ -211,10 +213,9 @@ namespace MiriTro {
   /// Returns a new list each call, with Any lines first and then period lines, so callers may
   /// remove items without touching the cached lists.
   /// </summary>
-  internal static System.Collections.Generic.IList<string> Choices(DayPeriod period) {
-   System.Collections.Generic.List<string> choices =
-    new System.Collections.Generic.List<string>(Any);
-   System.Collections.Generic.List<string> specific;
+  internal static IList<string> Choices(DayPeriod period) {
+   List<string> choices = new List<string>(Any);
+   List<string> specific;
    if (Periods.TryGetValue(period, out specific)) {
     choices.AddRange(specific);
    }
@@ -222,7 +223,7 @@ namespace MiriTro {
   }
 
   internal static bool IsSpecific(DayPeriod period, string text) {
-   System.Collections.Generic.List<string> specific;
+   List<string> specific;
    return Periods.TryGetValue(period, out specific) && specific.Contains(text);
   }
  }
@@ -296,7 +297,7 @@ namespace MiriTro {
   private IntPtr lastForeground;
   private SceneMonitor monitor;
   private IResourceProbe resourceProbe;
-  private System.Threading.Tasks.Task<ResourceSample> resourceRead;
+  private Task<ResourceSample> resourceRead;
   private ResourceEngine resourceEngine = new ResourceEngine();
   private ResourceOptions readingOptions;
   private TimeSpan nextResource;
@@ -437,9 +438,8 @@ namespace MiriTro {
     readingOptions = options;
     // The probe and options are captured in locals so later field changes can't affect the running
     // read, which executes on the default thread-pool scheduler.
-    resourceRead = System.Threading.Tasks.Task.Factory.StartNew(() => reader.Sample(options, reduced),
-     System.Threading.CancellationToken.None, System.Threading.Tasks.TaskCreationOptions.None,
-     System.Threading.Tasks.TaskScheduler.Default);
+    resourceRead = Task.Factory.StartNew(() => reader.Sample(options, reduced),
+     CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
     // Example: suppressed samples every 9 seconds, idle every 4, otherwise every 2.
     nextResource = tick + TimeSpan.FromSeconds(suppressed ? 9 : idleReady ? 4 : 2);
    }
@@ -776,7 +776,7 @@ namespace MiriTro {
     return false;
    }
    Placement choice = placement.Step(map, pet.TopologyBounds, config.Topology, false);
-   if (choice.Target == null || (IntPtr)choice.Target.Handle != foreground.Handle ||
+   if (choice.Target == null || choice.Target.Handle != foreground.Handle ||
      choice.Target.Pid != foreground.Pid || choice.Pose == TopologyPose.Walk) {
     return false;
    }

@@ -210,10 +210,10 @@ namespace MiriTro {
   /// ms, holds until 310 ms and fades out by 705 ms.
   /// </summary>
   void FloatSticker(Path sticker,int delay){ if(SceneQuiet)return; TranslateTransform t=(TranslateTransform)sticker.RenderTransform; DoubleAnimation da=new DoubleAnimation(5,-31,TimeSpan.FromMilliseconds(720)){BeginTime=TimeSpan.FromMilliseconds(delay),EasingFunction=new CubicEase{EasingMode=EasingMode.EaseOut}}; if(SlowEffects)da.SetValue(Timeline.DesiredFrameRateProperty,resourceThrottle?12:15); t.BeginAnimation(TranslateTransform.YProperty,da);
-   DoubleAnimationUsingKeyFrames kf=new DoubleAnimationUsingKeyFrames{BeginTime=TimeSpan.FromMilliseconds(delay)}; if(SlowEffects)kf.SetValue(Timeline.DesiredFrameRateProperty,resourceThrottle?12:15); kf.KeyFrames.Add(new LinearDoubleKeyFrame(0,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.Zero)));
-   kf.KeyFrames.Add(new LinearDoubleKeyFrame(1,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(100))));
-   kf.KeyFrames.Add(new LinearDoubleKeyFrame(1,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(310))));
-   kf.KeyFrames.Add(new LinearDoubleKeyFrame(0,System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(705))));
+   DoubleAnimationUsingKeyFrames kf=new DoubleAnimationUsingKeyFrames{BeginTime=TimeSpan.FromMilliseconds(delay)}; if(SlowEffects)kf.SetValue(Timeline.DesiredFrameRateProperty,resourceThrottle?12:15); kf.KeyFrames.Add(new LinearDoubleKeyFrame(0,KeyTime.FromTimeSpan(TimeSpan.Zero)));
+   kf.KeyFrames.Add(new LinearDoubleKeyFrame(1,KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(100))));
+   kf.KeyFrames.Add(new LinearDoubleKeyFrame(1,KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(310))));
+   kf.KeyFrames.Add(new LinearDoubleKeyFrame(0,KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(705))));
    sticker.BeginAnimation(OpacityProperty,kf);
   }
   /// <summary>

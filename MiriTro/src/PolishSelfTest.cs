@@ -155,7 +155,7 @@ namespace MiriTro {
             string previousRandom = null; for (int trial = 0; trial < 30; trial++) { pool.Play("random", false); Expect(previousRandom != pool.LastEffect, "random effect avoids immediate repeats"); previousRandom = pool.LastEffect; }
             pool.Stop(); Expect(pool.ActiveCount == 0, "effect pool can be silenced immediately");
             // The private field is looked up by name, so renaming it in Pet breaks this step.
-            System.Reflection.FieldInfo privateEffects = typeof(Pet).GetField("clickEffects", BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo privateEffects = typeof(Pet).GetField("clickEffects", BindingFlags.Instance | BindingFlags.NonPublic);
             ClickEffects wired = (ClickEffects)privateEffects.GetValue(pet);
             config.ClickEffect = "petals"; pet.PetMe(); Expect(wired.LastEffect == "petals" && wired.ActiveCount > 0, "ordinary click uses selected effect");
             // Entering Focus must stop the effect that is already running, not just block new

@@ -49,7 +49,7 @@ namespace MiriTro
             // The event is auto-reset: each Set releases one WaitOne, and several Sets before a
             // poll collapse into one.
             using (var signal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\MiriTro.NekoPet.Show.v1"))
-            using (var mutex = new Mutex(false, MiriTro.Program.MutexName))
+            using (var mutex = new Mutex(false, MutexName))
             {
                 bool owner;
                 // WaitOne(0) tries to take the lock without blocking; an abandoned mutex means the
@@ -362,8 +362,7 @@ namespace MiriTro
                 if (!Owns(path))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    string temporary = path;
-                    WithLink(temporary, delegate (dynamic link)
+                    WithLink(path, delegate (dynamic link)
                     {
                         link.TargetPath = target;
                         link.WorkingDirectory = Path.GetDirectoryName(target);

@@ -119,12 +119,11 @@ namespace MiriTro {
                 next.Build=ResourceOptions.Rules(build.Text);
                 next.Render=ResourceOptions.Rules(render.Text);
                 next.Priority=ReadPriority(priority);
-                ResourceOptions target=next;
                 foreach(Field field in fields) {
                     int value;
                     // Rejects text that does not parse and values outside the field's range. For
                     // example, 301 for idleSeconds fails 15 to 300. Returning here leaves
-                    // config.Resource unchanged, because target has not been assigned yet.
+                    // config.Resource unchanged, because next has not been assigned yet.
                     if(!int.TryParse(field.Input.Text,out value) || value<field.Min || value>field.Max) {
                         status.Text=string.Format(CultureInfo.CurrentCulture,T("Invalid"),
                             T(field.Key),field.Min,field.Max);
@@ -135,7 +134,7 @@ namespace MiriTro {
                     // Each number goes to Read under "resource." plus the same key used for its
                     // label, such as "resource.cpu". It is formatted with the invariant culture so
                     // Read always gets plain digits.
-                    target.Read(
+                    next.Read(
                         "resource."+field.Key,
                         value.ToString(CultureInfo.InvariantCulture)
                     );
@@ -143,7 +142,7 @@ namespace MiriTro {
                 // The old options are kept so that a failed TrySave puts them back. The window
                 // then stays open and shows SaveError, and the pet is not reconfigured.
                 ResourceOptions previous=config.Resource;
-                config.Resource=target;
+                config.Resource=next;
                 if(!config.TrySave()) {
                     config.Resource=previous;
                     status.Text=T("SaveError");

@@ -497,10 +497,8 @@ namespace MiriTro
                 Rect bounds = captured ?? default(Rect);
                 if (captured != null || VisibleBounds(hwnd, out bounds))
                 {
-                    Rect screen = info.Screen;
-                    Rect work = info.Work;
-                    ClassifyBounds(bounds, work, screen, watchFull, watchMax, ref fullscreen,
-                        ref maximized);
+                    ClassifyBounds(bounds, info.Work, info.Screen, watchFull, watchMax,
+                        ref fullscreen, ref maximized);
                 }
             }
             return new ForegroundSample(process, caption.ToString(), fullscreen, maximized);

@@ -410,9 +410,8 @@ namespace MiriTro
                 uint pid;
                 SceneMonitor.GetWindowThreadProcessId(hwnd, out pid);
                 Check(WindowTopology.TryFrame(hwnd, out Rect frame), "live test window has a frame");
-                var value = new DesktopWindow(hwnd, pid, frame, 0, false, false,
+                DesktopWindow current = new DesktopWindow(hwnd, pid, frame, 0, false, false,
                     new ForegroundSample("test", "test", false, false));
-                DesktopWindow current = value;
                 TopologySnapshot map = Map(screens, new[] { current }, current);
                 // The sit point is 3 px right of the window's right edge and 15 px below its top.
                 // It is recomputed after the move from the new native frame.
@@ -488,7 +487,7 @@ namespace MiriTro
                 // The candidate is only used to add the pose and position to the failure message.
                 Placement candidate = new PetPlacement().Step(mixed, pet.TopologyBounds, config.Topology, false);
                 Check(control.TrySwitchForeground(mixed) && control.AttachedTarget != null &&
-                    control.AttachedTarget.Handle == (IntPtr)foregroundHandle,
+                    control.AttachedTarget.Handle == foregroundHandle,
                     "a reachable foreground window immediately replaces a fullscreen attachment despite that " +
                     "window remaining behind it (candidate=" + candidate.Pose + " at " + candidate.Position +
                     ", start=" + art.Location + ")");
@@ -496,7 +495,7 @@ namespace MiriTro
                 // where it arrived.
                 Point arrived = pet.TopologyBounds.Location;
                 backgroundWindow.Close();
-                Check(control.AttachedTarget != null && control.AttachedTarget.Handle == (IntPtr)foregroundHandle &&
+                Check(control.AttachedTarget != null && control.AttachedTarget.Handle == foregroundHandle &&
                     (pet.TopologyBounds.Location - arrived).Length < 1.0,
                     "closing the former window does not send the pet home after switching");
                 control.Dispose();
