@@ -141,7 +141,7 @@ namespace MiriTro {
             // There is no tick snapping, so the value can be fractional. ValueChanged rounds it; a
             // drag to 42.6 stores 43.
             var slider = new Slider {
-                Minimum = 0, Maximum = 100, Value = cfg.Volume,
+                Minimum = 0, Maximum = Config.MaxSize, Value = cfg.Volume,
                 SmallChange = 1, LargeChange = 10, VerticalAlignment = VerticalAlignment.Center,
                 IsMoveToPointEnabled = true
             };
@@ -183,7 +183,7 @@ namespace MiriTro {
             // Snaps to whole ticks between 15 and 25. The handler still rounds the value and
             // passes it through Config.ClampBubbleFont before storing it.
             var fontSlider = new Slider {
-                Minimum = 15, Maximum = 25, Value = cfg.BubbleFont,
+                Minimum = Config.MinBubbleFont, Maximum = Config.MaxBubbleFont, Value = cfg.BubbleFont,
                 SmallChange = 1, LargeChange = 2, TickFrequency = 1,
                 IsSnapToTickEnabled = true, IsMoveToPointEnabled = true,
                 VerticalAlignment = VerticalAlignment.Center
@@ -313,10 +313,10 @@ namespace MiriTro {
             reset.Margin = new Thickness(9, 0, 0, 0);
             DockPanel.SetDock(reset, Dock.Right);
             sizeControls.Children.Add(reset);
-            // Ranges from Config.MinSize to 100 and snaps to whole percents; ValueChanged rounds,
-            // stores the value and calls pet.ApplySize.
+            // Ranges from Config.MinSize to Config.MaxSize and snaps to whole percents;
+            // ValueChanged rounds, stores the value and calls pet.ApplySize.
             var size = new Slider {
-                Minimum = Config.MinSize, Maximum = 100, Value = cfg.Size,
+                Minimum = Config.MinSize, Maximum = Config.MaxSize, Value = cfg.Size,
                 SmallChange = 1, LargeChange = 10, TickFrequency = 1,
                 IsSnapToTickEnabled = true, IsMoveToPointEnabled = true,
                 VerticalAlignment = VerticalAlignment.Center

@@ -477,7 +477,7 @@ namespace MiriTro {
         /// abandoned mutex still counts as acquired, and it is released in finally.
         /// </summary>
         private static void ApplyWithLock(string root, string stage, Source source, Version original) {
-            using (var mutex = new Mutex(false, @"Local\MiriTro.NekoPet.App.v1")) {
+            using (var mutex = new Mutex(false, Program.MutexName)) {
                 bool own;
                 try { own = mutex.WaitOne(5000); } catch (AbandonedMutexException) { own = true; }
                 if (!own) { throw new IOException("application is running"); }
