@@ -247,11 +247,11 @@ namespace MiriTro
             };
             delete.Click += (_s, _e) => DeleteSelection();
             close.Click += (_s, _e) => Close();
-            PreviewKeyDown += (_s, _e) =>
+            PreviewKeyDown += (_s, e) =>
             {
-                if (_e.Key == System.Windows.Input.Key.Escape)
+                if (e.Key == System.Windows.Input.Key.Escape)
                 {
-                    _e.Handled = true;
+                    e.Handled = true;
                     Close();
                 }
             };

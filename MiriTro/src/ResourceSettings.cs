@@ -53,7 +53,7 @@ namespace MiriTro {
             actions.Children.Add(status);
             var buttons=new StackPanel {
                 Orientation=Orientation.Horizontal,
-                HorizontalAlignment=System.Windows.HorizontalAlignment.Right
+                HorizontalAlignment=HorizontalAlignment.Right
             };
             actions.Children.Add(buttons);
             var cancel=PetSettings.Button(T("Cancel"),Theme.Lavender,Theme.Accent,65);
@@ -183,7 +183,7 @@ namespace MiriTro {
             DockPanel.SetDock(input,Dock.Right);
             row.Children.Add(input);
             var label=Theme.Text(T(key),12,Theme.Ink,false);
-            label.VerticalAlignment=System.Windows.VerticalAlignment.Center;
+            label.VerticalAlignment=VerticalAlignment.Center;
             row.Children.Add(label);
             fields.Add(new Field { Key=key,Input=input,Min=min,Max=max });
         }
@@ -219,7 +219,7 @@ namespace MiriTro {
             list.SelectedIndex=0;
             var actions=new StackPanel {
                 Margin=new Thickness(7,4,0,0),
-                VerticalAlignment=System.Windows.VerticalAlignment.Top
+                VerticalAlignment=VerticalAlignment.Top
             };
             var up=PetSettings.Button(T("PriorityUp"),Theme.Lavender,Theme.Accent,72);
             var down=PetSettings.Button(T("PriorityDown"),Theme.Lavender,Theme.Accent,72);

@@ -35,7 +35,7 @@ namespace MiriTro {
 			details.Children.Add(Theme.Text(TopologyText.Get("Exclude"),12,Theme.Ink,true)); Note(details,"Rules");
 			// Stored exclusions are split on semicolons, one per line; the edited text passes
 			// through SceneOptions.Normalize on save.
-			var exclude=new TextBox{ Text=old.Exclude.Replace(";",System.Environment.NewLine), MaxLength=3000, Height=52, AcceptsReturn=true, TextWrapping=TextWrapping.Wrap, VerticalScrollBarVisibility=ScrollBarVisibility.Auto}; Accessible(exclude,"Exclude"); details.Children.Add(exclude);
+			var exclude=new TextBox{ Text=old.Exclude.Replace(";",Environment.NewLine), MaxLength=3000, Height=52, AcceptsReturn=true, TextWrapping=TextWrapping.Wrap, VerticalScrollBarVisibility=ScrollBarVisibility.Auto}; Accessible(exclude,"Exclude"); details.Children.Add(exclude);
 			Note(root,"Platform"); var status=Theme.Text(string.Empty,12,Theme.Accent,true); status.TextWrapping=TextWrapping.Wrap;root.Children.Add(status);
 			var bar=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,6,0,0)};root.Children.Add(bar);
 			var cancel=PetSettings.Button(TopologyText.Get("Cancel"),Theme.Lavender,Theme.Accent,65); cancel.IsCancel=true;bar.Children.Add(cancel);
