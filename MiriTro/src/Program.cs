@@ -424,7 +424,7 @@ namespace MiriTro
         internal static System.Drawing.Icon TrayIcon()
         {
             using (Stream stream = typeof(Branding).Assembly.GetManifestResourceStream("branding.ico"))
-                return new System.Drawing.Icon(stream, Forms::SystemInformation.SmallIconSize);
+                return new System.Drawing.Icon(stream, Forms.SystemInformation.SmallIconSize);
         }
     }
 }
